@@ -1,0 +1,23 @@
+namespace UNOSvc
+{
+    internal static class UnoActionsTypeExt
+    {
+        internal static string DisplayName(this UnoActionsType actionType)
+        {
+            string[] displayNames = {
+                "Unknown",
+                "Lock Screen",
+                "HID Lock",
+                "HID Unlock",
+                "System Shutdown",
+                "Erase Data",
+                "System Reboot",
+                "Launch Application"
+            };
+
+            // The enum value indexes the array directly, so labels must follow enum order; values
+            // outside zero to seven throw IndexOutOfRangeException.
+            return displayNames[(int)actionType];
+        }
+    }
+}

@@ -1,3 +1,5 @@
+using UNOCommon;
+
 namespace UNOSvc
 {
     internal static class UnoActionsTypeExt

@@ -1,4 +1,4 @@
-namespace UNOSvc
+namespace UNOCommon
 {
     internal enum HidLockstate
     {
@@ -22,7 +22,9 @@ namespace UNOSvc
         Reboot = 6,
         LaunchApp = 7,
         Alerm = 8,
-        None=9
+        None=9,
+        RemoveWifiProfile = 10,
+        Other = 11
     }
 
     internal enum ActionFactor
@@ -53,6 +55,8 @@ namespace UNOSvc
         /// </summary>
         OemPolicyMax = 20,
         RemoteCommand = 21,
-        CustomPolicy = 22
+        CustomPolicy = 22,
+        Timeout = 23,
+        OffHour = 24
     }
 }

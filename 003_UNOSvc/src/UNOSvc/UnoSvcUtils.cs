@@ -22,6 +22,7 @@ using NAudio.CoreAudioApi;
 using System.Text.RegularExpressions;
 using System.Web;
 using SettingInfo = UNOCommon.SettingInfo;
+using StoppedEventArgs = NAudio.Wave.StoppedEventArgs;
 using ZXing;
 
 namespace UNOSvc
@@ -154,7 +155,7 @@ namespace UNOSvc
         {
             if (UnoSvc.CurrentLockState == UNOCommon.HidLockstate.Locked)
             {
-                if (fac != UNOCommon.ActionFactor.RemoteLock && fac != UNOCommon.ActionFactor.RemoteWipe)
+                if (fac != UNOCommon.ActionFactor.ComLock && fac != UNOCommon.ActionFactor.ComErase)
                 {
                     return;
                 }
@@ -205,11 +206,11 @@ namespace UNOSvc
             string msg2;
             switch (fac)
             {
-                case UNOCommon.ActionFactor.RemoteLock:
+                case UNOCommon.ActionFactor.ComLock:
                     msg1 = "このPCはリモートロック命令によりロックされています。";
                     msg2 = "This system has been locked by Remote Lock Command.";
                     break;
-                case UNOCommon.ActionFactor.RemoteWipe:
+                case UNOCommon.ActionFactor.ComErase:
                     msg1 = "リモートワイプ命令により全消去を開始します。";
                     msg2 = "This system's drive will be wiped due to Remote Wipe Command.";
                     break;
@@ -557,10 +558,10 @@ namespace UNOSvc
                 UnoSvc.TempUnlockedTime = DateTime.Now;
                 UnoSvc.Duration = TimeSpan.FromMinutes(UnoSvc.Obj.Interval);
 
-                SetRegForceUnlock(UNOCommon.ActionFactor.QrCode);
+                SetRegForceUnlock(UNOCommon.ActionFactor.QRCode);
                 Verbose("video_NewFrame: Timer will be expired on " + (UnoSvc.TempUnlockedTime + UnoSvc.Duration));
 
-                UnoUnlock(UNOCommon.ActionFactor.QrCode);
+                UnoUnlock(UNOCommon.ActionFactor.QRCode);
                 CloseVideoSource();
 
 
@@ -825,11 +826,11 @@ namespace UNOSvc
 
             if (UnoSvc.ReceivedRemoteLock)
             {
-                factor = UNOCommon.ActionFactor.RemoteLock;
+                factor = UNOCommon.ActionFactor.ComLock;
             }
             else if (UnoSvc.LockAc)
             {
-                factor = UNOCommon.ActionFactor.Ac;
+                factor = UNOCommon.ActionFactor.AC;
             }
             else if (UnoSvc.LockBt)
             {
@@ -849,7 +850,7 @@ namespace UNOSvc
             }
             else if (UnoSvc.LockSsid)
             {
-                factor = UNOCommon.ActionFactor.Ssid;
+                factor = UNOCommon.ActionFactor.SSID;
             }
             else if (UnoSvc.LockTimer)
             {
@@ -862,7 +863,7 @@ namespace UNOSvc
             // 2014-07-16コード追加分
             else if (UnoSvc.ReceivedRemoteLock)
             {
-                factor = UNOCommon.ActionFactor.RemoteLock;
+                factor = UNOCommon.ActionFactor.ComLock;
             }
             return factor;
         }
@@ -991,7 +992,7 @@ namespace UNOSvc
                             if (UnoSvc.ForceUnlock)
                                 fac = UnoSvc.ForceUnlockFactor;
                             else if (UnoSvc.TempForceUnlock)
-                                fac = UnoSvc.Obj.UseQr ? UNOCommon.ActionFactor.QrCode : UNOCommon.ActionFactor.UnlockKeyFile;
+                                fac = UnoSvc.Obj.UseQr ? UNOCommon.ActionFactor.QRCode : UNOCommon.ActionFactor.UsbKey;
                             else if (UnoSvc.TimedForceUnlock)
                                 fac = UNOCommon.ActionFactor.OffHour;
                             else
@@ -1105,7 +1106,7 @@ namespace UNOSvc
                 case UNOCommon.UnoActionsType.WindowsLock:
                 case UNOCommon.UnoActionsType.Reboot:
                 case UNOCommon.UnoActionsType.LaunchApp:
-                case UNOCommon.UnoActionsType.Alarm:
+                case UNOCommon.UnoActionsType.Alerm:
                 case UNOCommon.UnoActionsType.None:
                 case UNOCommon.UnoActionsType.Other:
                     // ignored
@@ -1405,7 +1406,7 @@ namespace UNOSvc
 
                     Encryption.DecryptFile(driveLetter + @":\" + targetFile, driveLetter + @":\temp.xml", "<SETTING_PASSWORD>");
 
-                    CommonUtils.WaitUntilFileIsAccessible(driveLetter + @":\temp.xml");
+                    WaitUntilFileIsAccessible(driveLetter + @":\temp.xml");
                     File.Delete(driveLetter + @":\temp.xml");
                     Verbose("CheckRemovableDrive: Successfully decrypted setting.bin");
 
@@ -1533,7 +1534,7 @@ namespace UNOSvc
                 case UNOCommon.UnoActionsType.Erase:
                 case UNOCommon.UnoActionsType.Reboot:
                 case UNOCommon.UnoActionsType.LaunchApp:
-                case UNOCommon.UnoActionsType.Alarm:
+                case UNOCommon.UnoActionsType.Alerm:
                 case UNOCommon.UnoActionsType.None:
                     break;
                 default:

@@ -53,7 +53,7 @@ namespace Windows.Devices.Sms
 
     public class SmsDevice
     {
-        public static readonly string OutboxPath = AppDomain.CurrentDomain.BaseDirectory + "sms_outbox.txt";
+        public static readonly string OutboxPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sms_outbox.txt");
 
         public static AsyncOperation<SmsDevice> GetDefaultAsync()
         {

@@ -22,7 +22,7 @@ namespace TdLock
                     Console.Error.WriteLine("usage: TdLock.exe /lock|/unlock");
                     return 1;
             }
-            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "hidlock_state.txt", state);
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hidlock_state.txt"), state);
             return 0;
         }
     }

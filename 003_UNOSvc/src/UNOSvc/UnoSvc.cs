@@ -20,7 +20,7 @@ namespace UNOSvc
         private const int CycleMilliseconds = 5000;
 
         internal static readonly string InstallDirectory =
-            Path.GetDirectoryName(typeof(UnoSvc).Assembly.Location) + Path.DirectorySeparatorChar;
+            AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         internal static readonly string LogPath = Consts.ProgramDataPath + "Logs";
         internal static readonly string DebugLogfile = Consts.ProgramDataPath + "UNOSvc_";
         internal static readonly string TdlockFullPath = InstallDirectory + "TdLock.exe";

@@ -6,8 +6,10 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Common;
 using Microsoft.Win32;
+using NAudio.CoreAudioApi;
 using UNOCommon;
 using UNOSvc;
 using Windows.Devices.Sms;
@@ -188,6 +190,59 @@ namespace Tests
         }
 
         [Fact]
+        public void AlarmLockSoundsUntilTheConditionClears()
+        {
+            var volume = new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).AudioEndpointVolume;
+            volume.Mute = true;
+            UnoSvc.Obj = new SettingInfo { LockType = (int)SettingInfo.Lock.Alarm };
+            try
+            {
+                UnoSvc.LockAc = true;
+                UnoSvcUtils.UnoActions();
+                Assert.False(volume.Mute);
+
+                UnoSvc.LockAc = false;
+                UnoSvcUtils.UnoActions();
+                Assert.True(volume.Mute);
+            }
+            finally
+            {
+                UnoSvc.LockAc = false;
+                UnoSvcUtils.StopAlarm();
+            }
+        }
+
+        [Fact]
+        public void LockGoesOnPastAFailedMailToAnExtraAppThatWritesMuch()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var marker = Path.Combine(Path.GetTempPath(), "extra_app_done");
+            File.Delete(marker);
+            // The shell that ComSpec names: this one writes 1 MB, more than a pipe holds, then the marker.
+            var shell = Path.Combine(Path.GetTempPath(), "comspec.sh");
+            File.WriteAllText(shell, "#!/bin/sh\nhead -c 1000000 /dev/zero\ntouch " + marker + "\n");
+            Process.Start("chmod", "+x " + shell).WaitForExit();
+            Environment.SetEnvironmentVariable("ComSpec", shell);
+            UnoSvc.Obj = new SettingInfo
+            {
+                LockType = (int)SettingInfo.Lock.HidLock, SendMailDirect = true, SmtpServer = "127.0.0.1", SmtpPort = closedPort,
+                SenderAddress = "uno@localhost", ReceiverAddress = "admin@localhost", UseExtraApp = true, ExtraAppPath = shell
+            };
+            try
+            {
+                Assert.True(Task.Run(() => UnoSvcUtils.UnoHidLock(ActionFactor.Unknown)).Wait(30000));
+                Assert.True(File.Exists(marker));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ComSpec", null);
+            }
+        }
+
+        [Fact]
         public void CleanupLogsDeletesOnlyLocationLogsOverNinetyDaysOld()
         {
             Directory.CreateDirectory(UnoSvc.LogPath);
@@ -223,6 +278,8 @@ namespace Tests
             Assert.Equal("Lock Command", ActionFactor.ComLock.DisplayName());
             Assert.Equal("USB Key", ActionFactor.UsbKey.DisplayName());
             Assert.Equal("HID Lock", UnoActionsType.Lock.DisplayName());
+            Assert.Equal("Alarm", UnoActionsType.Alerm.DisplayName());
+            Assert.Equal("Off Hour", ActionFactor.OffHour.DisplayName());
         }
 
         [Fact]

@@ -119,12 +119,14 @@ namespace Launcher
             var lockStatus = 255;
             try
             {
-                var regKeyUno = Registry.LocalMachine.OpenSubKey(_regkeyUno);
-                if (regKeyUno != null)
+                using (var regKeyUno = Registry.LocalMachine.OpenSubKey(_regkeyUno))
                 {
-                    lockStatus = int.Parse(regKeyUno.GetValue("LockStatus").ToString());
-                    int.Parse(regKeyUno.GetValue("ForceUnlock").ToString());
-                    regKeyUno.Close();
+                    if (regKeyUno != null)
+                    {
+                        lockStatus = int.Parse(regKeyUno.GetValue("LockStatus").ToString());
+                        int.Parse(regKeyUno.GetValue("ForceUnlock").ToString());
+                        regKeyUno.Close();
+                    }
                 }
             }
             catch (Exception)

@@ -32,11 +32,12 @@ namespace UNOSvc
                 "OEM Policy Max",
                 "Remote Command",
                 "Custom Policy",
-                "Other"
+                "Other",
+                "Off Hour"
             };
 
             // The cast value is used directly as the array index, so list order must match the
-            // enum's underlying values; a value outside zero to twenty-three throws
+            // enum's underlying values; a value outside zero to twenty-four throws
             // IndexOutOfRangeException rather than falling back to Unknown.
             return displayNames[(int)actionFactor];
         }

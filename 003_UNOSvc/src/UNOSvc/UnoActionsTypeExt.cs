@@ -14,11 +14,15 @@ namespace UNOSvc
                 "System Shutdown",
                 "Erase Data",
                 "System Reboot",
-                "Launch Application"
+                "Launch Application",
+                "Alarm",
+                "None",
+                "Remove Wi-Fi Profile",
+                "Other"
             };
 
             // The enum value indexes the array directly, so labels must follow enum order; values
-            // outside zero to seven throw IndexOutOfRangeException.
+            // outside zero to eleven throw IndexOutOfRangeException.
             return displayNames[(int)actionType];
         }
     }

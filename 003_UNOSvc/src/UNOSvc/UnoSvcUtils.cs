@@ -441,7 +441,7 @@ namespace UNOSvc
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                Arguments = "/c " + appName + " " + param
+                Arguments = "/c \"\"" + appName + "\" " + param + "\""
             };
 
             var pProcess = Process.Start(processInfo);
@@ -451,6 +451,7 @@ namespace UNOSvc
             }
             try
             {
+                pProcess.StandardOutput.ReadToEnd();
                 pProcess.WaitForExit();
                 Verbose("LaunchExtraApp2: Exit Code :" + pProcess.ExitCode);
             }
@@ -539,6 +540,7 @@ namespace UNOSvc
         {
             var bitmap = (Bitmap)eventArgs.Frame.Clone();
             var decResult = _barcodeReader.Decode(bitmap);
+            bitmap.Dispose();
             if (decResult == null)
             {
                 return;
@@ -861,9 +863,9 @@ namespace UNOSvc
                 factor = UNOCommon.ActionFactor.IllegalConf;
             }
             // 2014-07-16コード追加分
-            else if (UnoSvc.ReceivedRemoteLock)
+            else if (UnoSvc.ReceivedRemoteWipe)
             {
-                factor = UNOCommon.ActionFactor.ComLock;
+                factor = UNOCommon.ActionFactor.ComErase;
             }
             return factor;
         }
@@ -1025,6 +1027,7 @@ namespace UNOSvc
                         {
                             UnoUnlock(UNOCommon.ActionFactor.Recover);
                         }
+                        UnoSvcUtils.StopAlarm();
                         break;
                     case SettingInfo.Lock.Shutdown:
                         if (UnoSvc.CurrentLockState == UNOCommon.HidLockstate.Locked)
@@ -1655,21 +1658,28 @@ namespace UNOSvc
             }
 
 
-            // SMS sends "Shut down notice"
-            if (UnoSvc.SendSms)
+            try
             {
-                SendSms(action, factor);
-            }
+                // SMS sends "Shut down notice"
+                if (UnoSvc.SendSms)
+                {
+                    SendSms(action, factor);
+                }
 
-            if (UnoSvc.SendSmsDirect)
-            {
-                SendSmsDirect(action, factor);
-            }
+                if (UnoSvc.SendSmsDirect)
+                {
+                    SendSmsDirect(action, factor);
+                }
 
-            // Mail sends "Shut down notice"
-            if (UnoSvc.SendMailDirect)
+                // Mail sends "Shut down notice"
+                if (UnoSvc.SendMailDirect)
+                {
+                    SendMailDirect(action, factor);
+                }
+            }
+            catch (Exception e)
             {
-                SendMailDirect(action, factor);
+                Verbose("SendMessage: Failed to send : " + e.Message);
             }
         }
 

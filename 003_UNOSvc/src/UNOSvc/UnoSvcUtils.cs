@@ -42,7 +42,7 @@ namespace UNOSvc
         private static VideoCaptureDevice _videoSource;
         private static int _deviceCount;
         private static volatile bool _executingBiosLock = false;
-        private static MMDeviceEnumerator _devEmu;
+        private static MMDeviceEnumerator _devEnum;
         private static MMDevice _defaultDevice;
         private static IWavePlayer _player;
         private static WaveStream _wavStream;
@@ -275,8 +275,8 @@ namespace UNOSvc
                 }
                 else
                 {
-                    UNOCommon.HidLockstate lockstatus2 = (UNOCommon.HidLockstate)Int32.Parse(rKey.GetValue("LockStatus").ToString());
-                    Verbose("UnoHidLock: lockstatus on registry=" + lockstatus2);
+                    UNOCommon.HidLockstate lockStatus = (UNOCommon.HidLockstate)Int32.Parse(rKey.GetValue("LockStatus").ToString());
+                    Verbose("UnoHidLock: lockstatus on registry=" + lockStatus);
                 }
             }
 
@@ -318,26 +318,26 @@ namespace UNOSvc
             Verbose("ShowLockScreenOnDesktop2: Arguments=" + arg);
 
             bool lockResult;
-            CommonUtils.ProcessInformation pi31;
-            lockResult = CommonUtils.StartProcessAndBypassUac("rundll32.exe user32.dll,LockWorkStation", "winsta0\\default", out pi31);
+            CommonUtils.ProcessInformation lockWorkStationInfo;
+            lockResult = CommonUtils.StartProcessAndBypassUac("rundll32.exe user32.dll,LockWorkStation", "winsta0\\default", out lockWorkStationInfo);
 
             Verbose("ShowLockScreenOndesktop2: result of LockWorkStation on winsta0\\default =" + lockResult
-                        + " dwProcessId=" + pi31.dwProcessId
-                        + " hProcess=" + pi31.hProcess
-                        + " hThread=" + pi31.hThread);
+                        + " dwProcessId=" + lockWorkStationInfo.dwProcessId
+                        + " hProcess=" + lockWorkStationInfo.hProcess
+                        + " hThread=" + lockWorkStationInfo.hThread);
 
             // Added for parallel LocakWorkStation and Session0 UI
 
             Thread.Sleep(100);
 
-            CommonUtils.ProcessInformation pi2;
+            CommonUtils.ProcessInformation lockScreenInfo;
             lockResult = CommonUtils.StartProcessAndBypassUac(
-            "LockScreen.exe " + arg, "winsta0\\winlogon", out pi2);
+            "LockScreen.exe " + arg, "winsta0\\winlogon", out lockScreenInfo);
 
             Verbose("ShowLockScreenOndesktop2: result of LockScreen on winsta0\\winlogon =" + lockResult
-                        + " dwProcessId=" + pi2.dwProcessId
-                        + " hProcess=" + pi2.hProcess
-                        + " hThread=" + pi2.hThread);
+                        + " dwProcessId=" + lockScreenInfo.dwProcessId
+                        + " hProcess=" + lockScreenInfo.hProcess
+                        + " hThread=" + lockScreenInfo.hThread);
         }
         
 
@@ -688,20 +688,20 @@ namespace UNOSvc
         {
             Verbose("StartAlarm: Alarm started.");
 
-            _devEmu = new MMDeviceEnumerator();
+            _devEnum = new MMDeviceEnumerator();
 
-            if (_devEmu.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
+            if (_devEnum.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
             {
 
                 if (_waveOut != null)
                 {
-                    _defaultDevice = _devEmu.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    _defaultDevice = _devEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                     _defaultDevice.AudioEndpointVolume.MasterVolumeLevel = 0.0f;
                     _defaultDevice.AudioEndpointVolume.Mute = false;
                     return;
                 }
 
-                _defaultDevice = _devEmu.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                _defaultDevice = _devEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
                 _lastState.Mute = _defaultDevice.AudioEndpointVolume.Mute;
                 _lastState.MasterVolumeLevel = _defaultDevice.AudioEndpointVolume.MasterVolumeLevel;
@@ -747,10 +747,10 @@ namespace UNOSvc
         {
             if (_waveOut != null)
             {
-                _devEmu = new MMDeviceEnumerator();
-                if (_devEmu.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
+                _devEnum = new MMDeviceEnumerator();
+                if (_devEnum.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
                 {
-                    _defaultDevice = _devEmu.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    _defaultDevice = _devEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
                     _defaultDevice.AudioEndpointVolume.MasterVolumeLevel = _lastState.MasterVolumeLevel;
                     _defaultDevice.AudioEndpointVolume.Mute = _lastState.Mute;
@@ -786,10 +786,10 @@ namespace UNOSvc
 
         private static void _waveOut_PlaybackStopped(object sender, StoppedEventArgs e)
         {
-            _devEmu = new MMDeviceEnumerator();
-            if (_devEmu.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
+            _devEnum = new MMDeviceEnumerator();
+            if (_devEnum.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
             {
-                _defaultDevice = _devEmu.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                _defaultDevice = _devEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
                 _defaultDevice.AudioEndpointVolume.MasterVolumeLevel = _lastState.MasterVolumeLevel;
                 _defaultDevice.AudioEndpointVolume.Mute = _lastState.Mute;
@@ -1061,9 +1061,9 @@ namespace UNOSvc
 
         private static void GetCurrentLocation()
         {
-            bool blResult = UnoSvc.GeoWatcher.TryStart(false, new System.TimeSpan(0, 0, 0, 1));
+            bool locationStarted = UnoSvc.GeoWatcher.TryStart(false, new System.TimeSpan(0, 0, 0, 1));
 
-            if (blResult)
+            if (locationStarted)
             {
                 GeoCoordinate loc = UnoSvc.GeoWatcher.Position.Location;
                 if (loc.HorizontalAccuracy < 1000)
@@ -1427,9 +1427,9 @@ namespace UNOSvc
 
                     PlaySound(UNOSvc.Properties.Resources._03);
                 }
-                catch (Exception e2)
+                catch (Exception e)
                 {
-                    Verbose("CheckRemovableDrive: Failed to copy :" + e2.Message);
+                    Verbose("CheckRemovableDrive: Failed to copy :" + e.Message);
                     CommonUtils.AppendText(strLogPath, DateTime.Now + ", " + Environment.MachineName +
                         ", NG" + Environment.NewLine, Encoding.UTF8);
                 }
@@ -1637,9 +1637,9 @@ namespace UNOSvc
         public static void SendMessage(UNOCommon.UnoActionsType action, UNOCommon.ActionFactor factor)
         {
             // gets current location
-            bool messageResult = UnoSvc.GeoWatcher.TryStart(false, new System.TimeSpan(0, 0, 0, 1));
+            bool locationStarted = UnoSvc.GeoWatcher.TryStart(false, new System.TimeSpan(0, 0, 0, 1));
 
-            Verbose("SendMessage: " + messageResult);
+            Verbose("SendMessage: " + locationStarted);
 
             var location = UnoSvc.GeoWatcher.Position.Location;
             if (location.HorizontalAccuracy < 1000)

@@ -124,7 +124,6 @@ namespace Launcher
                     if (regKeyUno != null)
                     {
                         lockStatus = int.Parse(regKeyUno.GetValue("LockStatus").ToString());
-                        int.Parse(regKeyUno.GetValue("ForceUnlock").ToString());
                         regKeyUno.Close();
                     }
                 }

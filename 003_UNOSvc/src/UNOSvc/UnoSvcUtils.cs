@@ -646,7 +646,7 @@ namespace UNOSvc
 
         public static void SetSecurityPolicy()
         {
-            string procPath = Environment.GetFolderPath(Environment.SpecialFolder.System).ToString() + @"\auditpol.exe";
+            string procPath = Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\auditpol.exe";
 
             using (Process p = new Process())
             {
@@ -1272,9 +1272,7 @@ namespace UNOSvc
             {
                 try
                 {
-                    var pathLength = path.Length;
-
-                    var found = path.Substring(pathLength - 12, 8);
+                    var found = path.Substring(path.Length - 12, 8);
                     int year = int.Parse(found.Substring(0, 4));
                     int month = int.Parse(found.Substring(4, 2));
                     int day = int.Parse(found.Substring(6, 2));
@@ -1721,16 +1719,15 @@ namespace UNOSvc
                 return;
             }
 
-            var today = DateTime.Today;
-            var today2 = today.ToString("yyyyMMdd");
+            var date = DateTime.Today.ToString("yyyyMMdd");
 
-            var dateString = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss : ") + message + Environment.NewLine;
+            var log = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss : ") + message + Environment.NewLine;
 
             // Log to log file
 
             try
             {
-                CommonUtils.AppendText(UnoSvc.DebugLogfile + today2 + ".log", dateString, Encoding.GetEncoding("Shift_JIS"));
+                CommonUtils.AppendText(UnoSvc.DebugLogfile + date + ".log", log, Encoding.GetEncoding("Shift_JIS"));
             }
             catch
             {
